@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using Outlook = Microsoft.Office.Interop.Outlook;
-using Office = Microsoft.Office.Core;
 using System.IO;
 using System.Reflection;
 using System.Xml;
@@ -405,7 +404,7 @@ namespace outlook_dav
             return result;
         }        
 
-        private void start_config(string folder_name)
+        internal void start_config(string folder_name)
         {
             string hta = get_install_dir() + "folder_setup.hta";
             logger.Info("starting configuration in " + hta + " for folder " + folder_name);
@@ -720,7 +719,9 @@ namespace outlook_dav
         {
             try
             {
-                return System.Deployment.Application.ApplicationDeployment.CurrentDeployment.CurrentVersion.ToString();
+                // In a lambda of its own, so that a runtime without ClickOnce (Mono) fails inside
+                // the try instead of failing to compile this whole method.
+                return ((Func<string>)(() => System.Deployment.Application.ApplicationDeployment.CurrentDeployment.CurrentVersion.ToString()))();
             }
             catch
             {

@@ -222,10 +222,17 @@ namespace outlook_dav
             [DataContract]
             private class _folder_info
             {
+                [DataMember]
+                public Dictionary<string, rel_entry_data> relations;
             }
 
             public class folder_item_info
             {
+                public string entry_id;
+                public string etag;
+                public string item_data;
+                public string last_modified;
+                public int todo;
             }
 
             public partial class rel_entry_data
@@ -259,6 +266,8 @@ namespace outlook_dav
 
         private partial class idle_form_t : Form
         {
+            System.Action f;
+
             public idle_form_t()
             {
                 System.Windows.Forms.Application.Idle += new EventHandler(on_idle);
@@ -288,7 +297,9 @@ namespace outlook_dav
 
         public partial class href_key
         {
-            public class EqualityComparer
+            public string href;
+
+            public class EqualityComparer : IEqualityComparer<href_key>
             {
                 public bool Equals(href_key x, href_key y)
                 {

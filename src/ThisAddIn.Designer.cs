@@ -4,6 +4,29 @@ namespace outlook_dav
     [System.Security.Permissions.PermissionSet(System.Security.Permissions.SecurityAction.Demand, Name = "FullTrust")]
     public sealed partial class ThisAddIn : Microsoft.Office.Tools.Outlook.OutlookAddInBase
     {
+        internal Microsoft.Office.Interop.Outlook.Application Application;
+
+        /// <summary>
+        /// Initializes the host item: the Outlook application the add-in runs in.
+        /// </summary>
+        protected override void Initialize()
+        {
+            base.Initialize();
+            this.Application = this.GetHostItem<Microsoft.Office.Interop.Outlook.Application>(typeof(Microsoft.Office.Interop.Outlook.Application), "Application");
+            Globals.ThisAddIn = this;
+        }
+
+        protected override void FinishInitialization()
+        {
+            this.InternalStartup();
+        }
+
+        protected override Microsoft.Office.Tools.Ribbon.RibbonBase[] CreateRibbonObjects()
+        {
+            this.ribbon = new Ribbon2();
+            return new Microsoft.Office.Tools.Ribbon.RibbonBase[] { this.ribbon };
+        }
+
         #region VSTO generated code
 
         /// <summary>
@@ -17,5 +40,14 @@ namespace outlook_dav
         }
 
         #endregion
+    }
+
+    internal sealed partial class Globals
+    {
+        private Globals()
+        {
+        }
+
+        internal static ThisAddIn ThisAddIn;
     }
 }

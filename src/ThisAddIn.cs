@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Text;
+using System.Threading;
 using System.IO;
 using System.Net.Http;
 using System.Runtime.InteropServices;
@@ -11,7 +15,6 @@ using log4net;
 using log4net.Appender;
 using log4net.Repository.Hierarchy;
 using Outlook = Microsoft.Office.Interop.Outlook;
-using Office = Microsoft.Office.Core;
 using System.Windows.Forms;
 using Google.Apis.Auth.OAuth2;
 using System.Drawing.Imaging;
@@ -396,6 +399,131 @@ namespace outlook_dav
 			// Reached only when both phases passed.
 			delete_folder(folders, name);
 
+		}
+
+		internal ILog logger;
+		private SynchronizationContext current_context;
+		private idle_form_t idle_form;
+		private Ribbon2 ribbon;
+		private List<dav_folder<AppointmentItem>> a_folders = new List<dav_folder<AppointmentItem>>();
+		private List<dav_folder<TaskItem>> t_folders = new List<dav_folder<TaskItem>>();
+		private List<dav_folder<ContactItem>> c_folders = new List<dav_folder<ContactItem>>();
+		private static int syncs_running;
+		// Additional entropy for ProtectedData, so other programs of the same user can't
+		// decrypt the stored passwords by accident.
+		private static readonly byte[] entropy = Encoding.Unicode.GetBytes("pelbeFen Outlook DAV");
+
+		private class test_exception : System.Exception
+		{
+			public string txt;
+
+			public test_exception(string txt) : base(txt)
+			{
+				this.txt = txt;
+			}
+		}
+
+		private void ThisAddIn_Startup(object sender, System.EventArgs e)
+		{
+			create_logger();
+			string version = GetRunningVersion();
+			logger.Info("pelbeFen Outlook DAV " + version + " starting");
+			add_addin_info(version, "log: " + get_appdata_path() + "trace.txt");
+			ServicePointManager.ServerCertificateValidationCallback = remote_certificate_validation_callback;
+			idle_form = new idle_form_t();
+			get_context();
+			idle_form.set_action(() =>
+			{
+				Folders roots = Application.Session.Folders;
+				for (Outlook.Folder root = roots.GetFirst() as Outlook.Folder; root != null;
+					root = roots.GetNext() as Outlook.Folder)
+				{
+					search_folders(root.Folders);
+				}
+				check_all_folders(false);
+			});
+		}
+
+		private void ThisAddIn_Shutdown(object sender, System.EventArgs e)
+		{
+			foreach (var f in a_folders)
+			{
+				f.deinit();
+				f.save_relations();
+			}
+			foreach (var f in t_folders)
+			{
+				f.deinit();
+				f.save_relations();
+			}
+			foreach (var f in c_folders)
+			{
+				f.deinit();
+				f.save_relations();
+			}
+			logger.Info("shutdown");
+		}
+
+		internal void check_all_folders(bool is_manual)
+		{
+			foreach (var f in a_folders)
+				f.check_local_folder(is_manual);
+			foreach (var f in t_folders)
+				f.check_local_folder(is_manual);
+			foreach (var f in c_folders)
+				f.check_local_folder(is_manual);
+		}
+
+		/// <summary>
+		/// Shows on the ribbon's sync button whether syncs are running.
+		/// </summary>
+		public void invalidate_button()
+		{
+			if (ribbon != null)
+				ribbon.sync_button.Label = syncs_running > 0 ? "Syncing (" + syncs_running + ")" : "Sync now";
+		}
+
+		private AppointmentItem get_first(Outlook.Folder folder)
+		{
+			return folder.Items.GetFirst() as AppointmentItem;
+		}
+
+		private void delete_folder(Folders folders, string name)
+		{
+			for (Outlook.Folder f = folders.GetFirst() as Outlook.Folder; f != null;
+				f = folders.GetNext() as Outlook.Folder)
+			{
+				if (f.Name == name)
+				{
+					f.Delete();
+					return;
+				}
+			}
+		}
+
+		/// <summary>
+		/// The built-in self-test: text helpers, then the folder operations against the mock
+		/// server for a plain and a Google CalDAV url with every server behaviour.
+		/// </summary>
+		public void run_all_server_tests()
+		{
+			logger.Info("self-test");
+			test_check_line_continuations();
+			test_check_timezone();
+			test_export_check_vcard();
+			string[] urls = {
+				"http://dav.example.com/caldav/test/",
+				"https://apidata.googleusercontent.com/caldav/v2/test%40gmail.com/events/" };
+			foreach (string url in urls)
+			{
+				string config = "<config><url>" + xml_text(url) +
+					"</url><user>test</user><password></password><sync_ival>0</sync_ival></config>";
+				foreach (bool no_etag in new[] { false, true })
+					foreach (bool upload_rename in new[] { false, true })
+						test_folder_operations(Application.Session.Folders,
+							"pelbeFen Outlook DAV test", config, no_etag, upload_rename);
+			}
+			logger.Info("self-test done");
 		}
 	}
 }
