@@ -513,7 +513,7 @@ namespace outlook_dav
 			test_export_check_vcard();
 			string[] urls = {
 				"http://dav.example.com/caldav/test/",
-				"https://apidata.googleusercontent.com/caldav/v2/test%40gmail.com/events/" };
+				"https://apidata.googleusercontent.com/caldav/v2/test@gmail.com/events/" };
 			foreach (string url in urls)
 			{
 				string config = "<config><url>" + xml_text(url) +

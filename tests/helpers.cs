@@ -228,15 +228,31 @@ namespace outlook_dav_tests
             t.Dispose();
         }
 
+        static readonly System.Collections.Concurrent.BlockingCollection<Action> tests =
+            new System.Collections.Concurrent.BlockingCollection<Action>();
+
         /// <summary>
-        /// Runs a test on a thread of its own that has no synchronization context yet, as
-        /// Outlook's UI thread; message boxes shown meanwhile are closed and their texts returned.
+        /// Runs a test on the one thread that plays Outlook's UI thread for every test (the
+        /// WinForms synchronization context stays with the first thread that used it). Message
+        /// boxes shown meanwhile are closed and their titles returned.
         /// </summary>
         public static string[] run(Action test)
         {
+            if (ui_thread == null)
+            {
+                ui_thread = new Thread(() =>
+                {
+                    foreach (Action a in tests.GetConsumingEnumerable())
+                        a();
+                });
+                ui_thread.SetApartmentState(ApartmentState.STA);
+                ui_thread.IsBackground = true;
+                ui_thread.Start();
+            }
             System.Exception error = null;
             var boxes = new System.Collections.Generic.List<string>();
-            var t = new Thread(() =>
+            var done = new ManualResetEvent(false);
+            tests.Add(() =>
             {
                 var closer = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
                 closer.Tick += (s, e) =>
@@ -245,7 +261,7 @@ namespace outlook_dav_tests
                     {
                         if (f.Text.StartsWith("pelbeFen Outlook DAV"))
                         {
-                            boxes.Add(string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text)) + f.Text);
+                            boxes.Add(f.Text);
                             f.Close();
                         }
                     }
@@ -259,13 +275,14 @@ namespace outlook_dav_tests
                     error = e;
                 }
                 closer.Dispose();
+                done.Set();
             });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
+            done.WaitOne();
             if (error != null)
                 throw new Exception("test failed", error);
             return boxes.ToArray();
         }
+
+        static Thread ui_thread;
     }
 }
