@@ -38,6 +38,7 @@ internal static class shared_format
         c.FullName = text(p, "FN");
         c.Email1Address = find(p, "EMAIL")?[2].Trim() ?? "";
         c.st.photo = find(p, "PHOTO")?[3];
+        c.st.uid = find(p, "UID")?[2].Trim();
         return c;
     }
 
@@ -147,6 +148,8 @@ internal static class shared_format
             add("TEL;WORK;VOICE:", c.BusinessTelephoneNumber);
             add("TEL;HOME;VOICE:", c.HomeTelephoneNumber);
             add("TEL;CELL;VOICE:", c.MobileTelephoneNumber);
+            // the UID of an imported vCard is kept, so that the server sees the same card again
+            add("UID:", st.uid);
             // The kept PHOTO line, folded into lines of at most 75 characters.
             for (int i = 0; i < (st.photo?.Length ?? 0); i += i == 0 ? 75 : 74)
                 lines.Add((i == 0 ? "" : " ") + st.photo.Substring(i, Math.Min(i == 0 ? 75 : 74, st.photo.Length - i)));

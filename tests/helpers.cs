@@ -41,10 +41,7 @@ namespace outlook_dav_tests
                     (p.Length > 2 ? ", \"C:supported-calendar-component-set\": \"" + p[2] + "\"" : "") + "}");
             }
             File.WriteAllText(Path.Combine(dir, "users"), "alice:secret\nbob:secret\ncarol:secret\n");
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            port = free_port();
             File.WriteAllText(Path.Combine(dir, "config"),
                 "[server]\nhosts = 127.0.0.1:" + port + "\n[auth]\ntype = htpasswd\nhtpasswd_filename = " + dir + "/users\n" +
                 "htpasswd_encryption = plain\n[storage]\nfilesystem_folder = " + dir + "/col\n[rights]\ntype = owner_only\n" +
@@ -98,6 +95,15 @@ namespace outlook_dav_tests
         {
             process.Kill();
             process.WaitForExit();
+        }
+
+        public static int free_port()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
         }
 
         public static string temp_dir()
