@@ -325,7 +325,18 @@ namespace outlook_dav
             l.Add("X-CFOSDAV-TOTALWORK:" + ti.TotalWork);
             l.Add("END:VTODO");
             l.Add("END:VCALENDAR");
-            return string.Join("\r\n", l) + "\r\n";
+            string s = string.Join("\r\n", l) + "\r\n";
+            // A synced task's UID is its resource name, as check_uid makes it: a task that came
+            // from the server has no UID field in Outlook, and the server refuses a new UID.
+            foreach (var f in t_folders)
+            {
+                string href = f.get_item_entry_data(ti.EntryID, false).href;
+                if (href != null)
+                {
+                    check_uid(ref s, href);
+                }
+            }
+            return s;
         }
 
         // upper-case TYPE set without PREF and with VOICE implied

@@ -34,7 +34,7 @@ namespace outlook_dav
 
             public string set_url;
             string url_base;
-            string config_url;
+            string config_key;
             string user;
             string password;
             int sync_ival;
@@ -120,7 +120,7 @@ namespace outlook_dav
             /// <summary>
             /// Reads the folder's XML config (the config text in test mode, else its file). A
             /// typed &lt;new_password&gt; is encrypted into &lt;password&gt; and the file saved.
-            /// A changed url restarts the collection discovery.
+            /// Changed settings (url, user or password) restart the collection discovery.
             /// </summary>
             bool get_config()
             {
@@ -145,14 +145,15 @@ namespace outlook_dav
                             config = x.ToString();
                     }
                     string url = (string)x.Element("url") ?? "";
-                    if (url != config_url)
-                    {
-                        url_base = set_url_base(url);
-                        config_url = set_url = url;
-                        have_set_location = false;
-                    }
                     user = (string)x.Element("user") ?? "";
                     password = (string)x.Element("password") ?? "";
+                    if (url + "\n" + user + "\n" + password != config_key)
+                    {
+                        url_base = set_url_base(url);
+                        set_url = url;
+                        config_key = url + "\n" + user + "\n" + password;
+                        have_set_location = false;
+                    }
                     sync_ival = (int?)x.Element("sync_ival") ?? 0;
                     is_card = folder.DefaultItemType == Outlook.OlItemType.olContactItem;
                     is_google = is_google_host(new Uri(url).Host);

@@ -113,6 +113,24 @@ namespace outlook_dav_tests
         }
 
         [Fact]
+        public void a_sync_asked_for_while_one_runs_follows_by_itself()
+        {
+            outlook.run(() =>
+            {
+                using (var server = new radicale("alice/cal:VCALENDAR"))
+                using (var o = synced(server))
+                {
+                    o.button("Sync now").PerformClick();
+                    o.button("Syncing").PerformClick();
+                    o.wait_for_syncs();
+                    server.send("PUT", "alice/cal/three.ics", ics("three", "three"));
+                    outlook.pump(() => o.items("Calendar").Length == 1, 15000);
+                    Assert.Equal("three", o.items("Calendar").Single().Subject);
+                }
+            });
+        }
+
+        [Fact]
         public void on_a_conflict_the_server_copy_wins()
         {
             outlook.run(() =>

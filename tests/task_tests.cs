@@ -48,6 +48,13 @@ namespace outlook_dav_tests
                     dynamic task = o.items("Tasks").Single(t => t.Subject == "done");
                     Assert.Equal(Outlook.OlTaskStatus.olTaskComplete, task.Status);
                     Assert.Equal(new DateTime(2026, 12, 10, 12, 0, 0, DateTimeKind.Utc).ToLocalTime(), task.DateCompleted);
+
+                    task.PercentComplete = 75;
+                    task.Save();
+                    server.send("DELETE", hrefs[0]);
+                    o.sync();
+                    Assert.Contains("PERCENT-COMPLETE:75", server.get("bob/tasks/done.ics"));
+                    Assert.Equal(2, o.items("Tasks").Length);
                 }
             });
         }
