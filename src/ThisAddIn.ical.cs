@@ -306,6 +306,19 @@ namespace outlook_dav
                 l.Add("STATUS:" + status[st]);
             }
             l.Add("PERCENT-COMPLETE:" + ti.PercentComplete);
+            // import_task_item reads these back from the appointment Outlook parses
+            if (!string.IsNullOrEmpty(ti.Body))
+            {
+                l.Add("DESCRIPTION:" + ical_text(ti.Body));
+            }
+            int[] priority = { 9, 5, 1 };
+            l.Add("PRIORITY:" + priority[(int)ti.Importance]);
+            if (!string.IsNullOrEmpty(ti.Categories))
+            {
+                l.Add("CATEGORIES:" + string.Join(",", ti.Categories.Split(',').Select(c => ical_text(c.Trim()))));
+            }
+            string[] classes = { "PUBLIC", "PRIVATE", "PRIVATE", "CONFIDENTIAL" };
+            l.Add("CLASS:" + classes[(int)ti.Sensitivity]);
             if (!string.IsNullOrEmpty(ti.ContactNames))
             {
                 l.Add("CONTACT:" + ical_raw(ti.ContactNames));

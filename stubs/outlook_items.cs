@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Microsoft.Office.Interop.Outlook;
@@ -36,7 +37,8 @@ public class AppointmentItem
     public bool ReminderPlaySound { get; set; }
     public bool ReminderSet { get; set; }
     public string ReminderSoundFile { get; set; }
-    public object RTFBody { get; set; }
+    // Outlook keeps one body with two views; the stand-in's RTFBody carries the same text as UTF-8 bytes.
+    public object RTFBody { get => item_state.bytes(Body); set => Body = item_state.body(value); }
     public OlSensitivity Sensitivity { get; set; }
     public int ReminderMinutesBeforeStart { get; set; } = 15;
     public bool UnRead { get; set; }
@@ -54,6 +56,7 @@ public class TaskItem
     public object Move(Folder dest) => st.move(dest);
 
     public string Subject { get; set; }
+    public string Body { get; set; }
     public DateTime StartDate { get; set; } = item_state.none;
     public DateTime DueDate { get; set; } = item_state.none;
     public DateTime ReminderTime { get; set; } = item_state.none;
@@ -83,7 +86,8 @@ public class TaskItem
     public bool ReminderPlaySound { get; set; }
     public bool ReminderSet { get; set; }
     public string ReminderSoundFile { get; set; }
-    public object RTFBody { get; set; }
+    // Outlook keeps one body with two views; the stand-in's RTFBody carries the same text as UTF-8 bytes.
+    public object RTFBody { get => item_state.bytes(Body); set => Body = item_state.body(value); }
     public OlSensitivity Sensitivity { get; set; }
     public bool UnRead { get; set; }
 }
@@ -142,6 +146,9 @@ internal sealed class item_state
         foreach (PropertyInfo p in settable(item).Where(p => p.PropertyType == typeof(string) && p.GetValue(item) == null))
             p.SetValue(item, "");
     }
+
+    internal static byte[] bytes(string body) => body == null ? null : Encoding.UTF8.GetBytes(body);
+    internal static string body(object rtf) => rtf == null ? null : Encoding.UTF8.GetString((byte[])rtf);
 
     internal static string new_id() => Guid.NewGuid().ToString("N").ToUpperInvariant();
 

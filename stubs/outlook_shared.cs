@@ -23,6 +23,12 @@ internal static class shared_format
             a.Subject = text(p, "SUMMARY");
             a.Body = text(p, "DESCRIPTION");
             a.Location = text(p, "LOCATION");
+            int priority = int.TryParse(find(p, "PRIORITY")?[2].Trim(), out int value) ? value : 0;
+            a.Importance = priority >= 1 && priority <= 4 ? OlImportance.olImportanceHigh
+                : priority >= 6 && priority <= 9 ? OlImportance.olImportanceLow : OlImportance.olImportanceNormal;
+            a.Categories = string.Join(", ", Regex.Split(find(p, "CATEGORIES")?[2] ?? "", @"(?<!\\),").Select(c => unescape(c).Trim()).Where(c => c != ""));
+            string cls = find(p, "CLASS")?[2].Trim().ToUpperInvariant();
+            a.Sensitivity = cls == "PRIVATE" ? OlSensitivity.olPrivate : cls == "CONFIDENTIAL" ? OlSensitivity.olConfidential : OlSensitivity.olNormal;
             a.st.uid = find(p, "UID")?[2].Trim() ?? a.st.uid;
             string[] start = find(p, "DTSTART"), end = find(p, "DTEND");
             if (start != null)
@@ -129,14 +135,20 @@ internal static class shared_format
             lines.AddRange(new[]
             {
                 "BEGIN:VCALENDAR", "PRODID:-//Outlook stand-in//EN", "VERSION:2.0", "METHOD:PUBLISH",
-                "X-WR-CALNAME:" + (st.folder?.Name ?? "Calendar"), "BEGIN:VEVENT", "CLASS:PUBLIC", "DTEND:" + utc(a.End),
+                "X-WR-CALNAME:" + (st.folder?.Name ?? "Calendar"), "BEGIN:VEVENT"
+            });
+            if (!string.IsNullOrEmpty(a.Categories))
+                lines.Add("CATEGORIES:" + string.Join(",", a.Categories.Split(',').Select(c => escape(c.Trim()))));
+            lines.AddRange(new[]
+            {
+                "CLASS:" + new[] { "PUBLIC", "PRIVATE", "PRIVATE", "CONFIDENTIAL" }[(int)a.Sensitivity], "DTEND:" + utc(a.End),
                 "DTSTAMP:" + utc(DateTime.Now), "DTSTART:" + utc(a.Start), "LAST-MODIFIED:" + utc(st.lmt)
             });
             add("LOCATION:", escape(a.Location));
             add("DESCRIPTION:", escape(a.Body));
             lines.AddRange(new[]
             {
-                "PRIORITY:5", "SEQUENCE:0", "SUMMARY;LANGUAGE=en-us:" + escape(a.Subject), "TRANSP:OPAQUE",
+                "PRIORITY:" + new[] { 9, 5, 1 }[(int)a.Importance], "SEQUENCE:0", "SUMMARY;LANGUAGE=en-us:" + escape(a.Subject), "TRANSP:OPAQUE",
                 "UID:" + st.uid, "END:VEVENT", "END:VCALENDAR"
             });
         }

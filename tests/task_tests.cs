@@ -78,6 +78,10 @@ namespace outlook_dav_tests
             t.TeamTask = true;
             t.ToDoTaskOrdinal = new DateTime(2026, 12, 1, 8, 30, 15);
             t.ContactNames = "dave";
+            t.Body = "chapter 2 first;\nthen, the rest";
+            t.Importance = Outlook.OlImportance.olImportanceHigh;
+            t.Categories = "Work, Home";
+            t.Sensitivity = Outlook.OlSensitivity.olPrivate;
             return t;
         }
 
@@ -86,6 +90,7 @@ namespace outlook_dav_tests
             Assert.Equal(a.Subject, b.Subject);
             Assert.Equal(a.StartDate, b.StartDate);
             Assert.Equal(a.DueDate, b.DueDate);
+            Assert.Equal(new object[] { a.Body, a.Importance, a.Categories, a.Sensitivity }, new object[] { b.Body, b.Importance, b.Categories, b.Sensitivity });
             Assert.Equal(new object[] { a.ActualWork, a.TotalWork, a.CardData, a.Complete, a.Ordinal, a.Owner, a.Role,
                 a.SchedulePlusPriority, a.StatusOnCompletionRecipients, a.StatusUpdateRecipients, a.TeamTask, a.ToDoTaskOrdinal, a.ContactNames },
                 new object[] { b.ActualWork, b.TotalWork, b.CardData, b.Complete, b.Ordinal, b.Owner, b.Role,
@@ -127,6 +132,7 @@ namespace outlook_dav_tests
                     Outlook.TaskItem back = o.addin.import_task_item(s);
                     Assert.Equal(due, back.DueDate);
                     Assert.Equal("report; draft", back.Subject);
+                    Assert.Equal(t.Body, back.Body);
                 }
             });
         }
