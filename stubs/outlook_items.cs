@@ -10,23 +10,32 @@ using System.Text.RegularExpressions;
 
 namespace Microsoft.Office.Interop.Outlook;
 
-public class AppointmentItem
+// What every item has: its state and file, with EntryID, LastModificationTime, Save, Delete and Move.
+public abstract class outlook_item
 {
     internal readonly item_state st;
-    internal AppointmentItem(Application app) { st = new(app, this, OlItemType.olAppointmentItem); }
+    internal outlook_item(Application app, OlItemType kind) { st = new(app, this, kind); }
 
     public string EntryID => st.entry_id;
     public DateTime LastModificationTime => st.lmt;
     public void Save() => st.save();
     public void Delete() => st.delete();
     public object Move(Folder dest) => st.move(dest);
-    public void SaveAs(string path, OlSaveAsType type) => shared_format.save_as(st, path, type);
+}
+
+// What appointments and tasks share, the fields import_task_item copies from one to the other.
+public abstract class dated_item : outlook_item
+{
+    internal dated_item(Application app, OlItemType kind) : base(app, kind) { }
 
     public string Subject { get; set; }
-    public DateTime Start { get; set; }
-    public DateTime End { get; set; }
     public string Body { get; set; }
-    public string Location { get; set; }
+    // Outlook keeps one body with two views; the stand-in's RTFBody carries the same text as UTF-8 bytes.
+    public object RTFBody
+    {
+        get => Body == null ? null : Encoding.UTF8.GetBytes(Body);
+        set => Body = value == null ? null : Encoding.UTF8.GetString((byte[])value);
+    }
     public string Categories { get; set; }
     public string Companies { get; set; }
     public OlImportance Importance { get; set; } = OlImportance.olImportanceNormal;
@@ -37,26 +46,26 @@ public class AppointmentItem
     public bool ReminderPlaySound { get; set; }
     public bool ReminderSet { get; set; }
     public string ReminderSoundFile { get; set; }
-    // Outlook keeps one body with two views; the stand-in's RTFBody carries the same text as UTF-8 bytes.
-    public object RTFBody { get => item_state.bytes(Body); set => Body = item_state.body(value); }
     public OlSensitivity Sensitivity { get; set; }
-    public int ReminderMinutesBeforeStart { get; set; } = 15;
     public bool UnRead { get; set; }
 }
 
-public class TaskItem
+public class AppointmentItem : dated_item
 {
-    internal readonly item_state st;
-    internal TaskItem(Application app) { st = new(app, this, OlItemType.olTaskItem); }
+    internal AppointmentItem(Application app) : base(app, OlItemType.olAppointmentItem) { }
 
-    public string EntryID => st.entry_id;
-    public DateTime LastModificationTime => st.lmt;
-    public void Save() => st.save();
-    public void Delete() => st.delete();
-    public object Move(Folder dest) => st.move(dest);
+    public void SaveAs(string path, OlSaveAsType type) => shared_format.save_as(st, path, type);
 
-    public string Subject { get; set; }
-    public string Body { get; set; }
+    public DateTime Start { get; set; }
+    public DateTime End { get; set; }
+    public string Location { get; set; }
+    public int ReminderMinutesBeforeStart { get; set; } = 15;
+}
+
+public class TaskItem : dated_item
+{
+    internal TaskItem(Application app) : base(app, OlItemType.olTaskItem) { }
+
     public DateTime StartDate { get; set; } = item_state.none;
     public DateTime DueDate { get; set; } = item_state.none;
     public DateTime ReminderTime { get; set; } = item_state.none;
@@ -76,32 +85,12 @@ public class TaskItem
     public string StatusUpdateRecipients { get; set; }
     public bool TeamTask { get; set; }
     public DateTime ToDoTaskOrdinal { get; set; } = item_state.none;
-    public string Categories { get; set; }
-    public string Companies { get; set; }
-    public OlImportance Importance { get; set; } = OlImportance.olImportanceNormal;
-    public int InternetCodepage { get; set; }
-    public string Mileage { get; set; }
-    public bool NoAging { get; set; }
-    public bool ReminderOverrideDefault { get; set; }
-    public bool ReminderPlaySound { get; set; }
-    public bool ReminderSet { get; set; }
-    public string ReminderSoundFile { get; set; }
-    // Outlook keeps one body with two views; the stand-in's RTFBody carries the same text as UTF-8 bytes.
-    public object RTFBody { get => item_state.bytes(Body); set => Body = item_state.body(value); }
-    public OlSensitivity Sensitivity { get; set; }
-    public bool UnRead { get; set; }
 }
 
-public class ContactItem
+public class ContactItem : outlook_item
 {
-    internal readonly item_state st;
-    internal ContactItem(Application app) { st = new(app, this, OlItemType.olContactItem); }
+    internal ContactItem(Application app) : base(app, OlItemType.olContactItem) { }
 
-    public string EntryID => st.entry_id;
-    public DateTime LastModificationTime => st.lmt;
-    public void Save() => st.save();
-    public void Delete() => st.delete();
-    public object Move(Folder dest) => st.move(dest);
     public void SaveAs(string path, OlSaveAsType type) => shared_format.save_as(st, path, type);
 
     public string FirstName { get; set; }
@@ -146,9 +135,6 @@ internal sealed class item_state
         foreach (PropertyInfo p in settable(item).Where(p => p.PropertyType == typeof(string) && p.GetValue(item) == null))
             p.SetValue(item, "");
     }
-
-    internal static byte[] bytes(string body) => body == null ? null : Encoding.UTF8.GetBytes(body);
-    internal static string body(object rtf) => rtf == null ? null : Encoding.UTF8.GetString((byte[])rtf);
 
     internal static string new_id() => Guid.NewGuid().ToString("N").ToUpperInvariant();
 
