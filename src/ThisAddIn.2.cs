@@ -64,8 +64,8 @@ namespace outlook_dav
                 // Outlook parses the iCalendar file as an appointment. Its fields are then copied
                 // onto a new task, because Outlook has no direct import path for tasks from ICS.
                 appItem = Application.Session.OpenSharedItem(tmp_file) as Outlook.AppointmentItem;
-                // The temp file is deleted only on the success path. If OpenSharedItem throws, the
-                // file stays behind.
+                // The temp file is deleted here; if OpenSharedItem or an earlier step throws, the
+                // catch below deletes it.
                 File.Delete(tmp_file);
 
                 new_item = Application.CreateItem(Outlook.OlItemType.olTaskItem) as Outlook.TaskItem;
@@ -200,6 +200,7 @@ namespace outlook_dav
             {
                 // Every failure is logged and reported as null, so callers must check for null.
                 logger.Error("import_task_item exception: " + get_exception_msg(ex) + "\nsrc: " + ex.Source + "\nstack: " + ex.StackTrace);
+                File.Delete(tmp_file);
                 return null;
             }
         }

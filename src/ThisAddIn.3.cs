@@ -43,10 +43,10 @@ namespace outlook_dav
             string do_get_item_data(item_type i, out bool dump)
             {
                 dump = false;
+                string tmp_file_name = null;
                 try
                 {
                     string data = null;
-                    string tmp_file_name = null;
                     if (i is Outlook.AppointmentItem) {
                         Outlook.AppointmentItem ai = i as Outlook.AppointmentItem;
                         // The marker only enables logging in get_item_data. The item is exported
@@ -54,13 +54,12 @@ namespace outlook_dav
                         if (ai.Subject == "$$pelbefen_dump$$")
                             dump = true;
                         // Outlook can only export to a file, so the item is written to a temporary
-                        // .ics file and read back. The file is deleted only after a successful
-                        // export; if anything throws first, it stays behind.
+                        // .ics file and read back. The file is deleted at the end, also when a
+                        // step throws.
                         tmp_file_name = get_tmp_file_name() + ".ics";
                         ai.SaveAs(tmp_file_name, Outlook.OlSaveAsType.olICal);
-                        StreamReader sr = new StreamReader(tmp_file_name);
-                        data = sr.ReadToEnd();
-                        sr.Close();
+                        using (StreamReader sr = new StreamReader(tmp_file_name))
+                            data = sr.ReadToEnd();
                         // These calendar-level properties come from Outlook's export and are
                         // stripped before upload.
                         ThisAddIn.remove_element("X-WR-RELCALID", ref data);
@@ -105,13 +104,14 @@ namespace outlook_dav
                             dump = true;
                         tmp_file_name = get_tmp_file_name() + ".vcf";
                         ci.SaveAs(tmp_file_name, Outlook.OlSaveAsType.olVCard);
-                        StreamReader sr = new StreamReader(tmp_file_name);
-                        data = sr.ReadToEnd();
-                        // Phone numbers are written into the vCard text, and line continuations
-                        // are then normalised, before the reader is closed.
-                        addin.export_phone_numbers(ci, ref data);
-                        ThisAddIn.check_line_continuations(ref data);
-                        sr.Close();
+                        using (StreamReader sr = new StreamReader(tmp_file_name))
+                        {
+                            data = sr.ReadToEnd();
+                            // Phone numbers are written into the vCard text, and line continuations
+                            // are then normalised, before the reader is closed.
+                            addin.export_phone_numbers(ci, ref data);
+                            ThisAddIn.check_line_continuations(ref data);
+                        }
                         // A photo given by URI is replaced by inline base64 data fetched from that
                         // URI.
                         check_contact_photo(ref data);
@@ -126,14 +126,15 @@ namespace outlook_dav
                         }
                         ThisAddIn.export_check_vcard(ref data, ci.Language);
                     }
-                    // tmp_file_name stays null for tasks, so only appointment and contact exports
-                    // delete a file here.
-                    if (tmp_file_name != null)
-                        File.Delete(tmp_file_name);
                     return data;
                 } catch (Exception e) {
                     logger.Error("get_item_data exception: " + ThisAddIn.get_exception_msg(e) +
                          "\nsrc: " + e.Source + "\nstack: " + e.StackTrace);
+                } finally {
+                    // tmp_file_name stays null for tasks, so only appointment and contact exports
+                    // delete a file here.
+                    if (tmp_file_name != null)
+                        File.Delete(tmp_file_name);
                 }
                 return null;
             }
@@ -287,7 +288,7 @@ namespace outlook_dav
                 string sv = null;
                 // The Server header is kept in server. upload_entry checks it to choose the
                 // delete-then-put upload path.
-                if ( rh_r.TryGetValue("Server", out sv) )
+                if ( rh_r != null && rh_r.TryGetValue("Server", out sv) )
                     server = sv;
                 logger.Info("Server: " + server);
                 string rb = rh_r == null ? null : rh_r["Body"];
@@ -354,7 +355,7 @@ namespace outlook_dav
                 Dictionary<string, string> rh_r = http_request(ref org_url, "PROPFIND", body, new Dictionary<string, string>()
                     { { "Depth", "0" }, {"Content-Type", "application/xml; charset=utf-8"} });
                 string sv = null;
-                if ( rh_r.TryGetValue("Server", out sv) )
+                if ( rh_r != null && rh_r.TryGetValue("Server", out sv) )
                     server = sv;
                 logger.Info("Server: " + server);
                 if (org_url != set_url)
