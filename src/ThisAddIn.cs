@@ -131,11 +131,11 @@ namespace outlook_dav
 						": run_all_server_tests failed 3.1");
 				// Operation count snapshot: a repeated sync with nothing changed must issue no
 				// server operations.
-				int dbe_cnt = td.mock_serv.get_op_cnt();
+				int op_cnt = td.mock_serv.get_op_cnt();
 
 				td.check_local_folder(true);
                 
-				if (td.mock_serv.get_op_cnt() != dbe_cnt) throw new
+				if (td.mock_serv.get_op_cnt() != op_cnt) throw new
 					test_exception(tstr +
 					": run_all_server_tests failed #op_cnt1");
 
@@ -200,10 +200,10 @@ namespace outlook_dav
 
 				// The new etag becomes the baseline that an idle sync must leave untouched.
 				orig_etag = red.etag;
-				dbe_cnt = td.mock_serv.get_op_cnt();
+				op_cnt = td.mock_serv.get_op_cnt();
 				td.check_local_folder(true);
 
-				if (td.mock_serv.get_op_cnt() != dbe_cnt)
+				if (td.mock_serv.get_op_cnt() != op_cnt)
 					throw new test_exception(tstr +
 					": run_all_server_tests failed #op_cnt2");
 				if (folder.Items.Count != 1 ||
@@ -232,9 +232,9 @@ namespace outlook_dav
 					test_exception(tstr +
 					": run_all_server_tests failed 7.1");
 
-				dbe_cnt = td.mock_serv.get_op_cnt();
+				op_cnt = td.mock_serv.get_op_cnt();
 				td.check_local_folder(true);
-				if (td.mock_serv.get_op_cnt() != dbe_cnt)
+				if (td.mock_serv.get_op_cnt() != op_cnt)
 					throw new test_exception(tstr +
 					": run_all_server_tests failed #op_cnt3");
 
@@ -261,10 +261,10 @@ namespace outlook_dav
 				td.mock_serv.rename_uploads = upload_rename;
 				// A GUID file name keeps the preexisting entry from clashing with anything left
 				// over; href_2 is its path part, the form red.href is compared in.
-				string f_p = add_slash(td.set_url) +
+				string entry_url = add_slash(td.set_url) +
 					System.Guid.NewGuid().ToString() + ".ics";
-				string href_2 = new Uri(f_p).AbsolutePath;
-				td.mock_serv.create_entry(f_p, ics);
+				string href_2 = new Uri(entry_url).AbsolutePath;
+				td.mock_serv.create_entry(entry_url, ics);
 
 				// test sync
 				td.check_local_folder(true);
@@ -294,7 +294,7 @@ namespace outlook_dav
 				// not rewritten.
 				string lmt7 = td.last_modification_time(get_first(folder));
 
-				int dbe_cnt = td.mock_serv.get_op_cnt();
+				int op_cnt = td.mock_serv.get_op_cnt();
 
 				td.check_local_folder(true);
 
@@ -309,14 +309,14 @@ namespace outlook_dav
 						new test_exception(tstr +
 						": test_folder_operations failed #item_cnt4.2");
 
-				if (td.mock_serv.get_op_cnt() != dbe_cnt)
+				if (td.mock_serv.get_op_cnt() != op_cnt)
 					throw new test_exception(tstr +
 					": run_all_server_tests failed #op_cnt4");
 
 
 				// The check below expects "testmod", the original "test" summary extended by
 				// "mod".
-				td.mock_serv.modify_entry(f_p, "mod");
+				td.mock_serv.modify_entry(entry_url, "mod");
 				td.check_local_folder(true);
 
 				if (folder.Items.Count != 1 ||
@@ -339,7 +339,7 @@ namespace outlook_dav
 
 					string lmt8 = td.last_modification_time(
 								folder.Items.GetFirst());
-				dbe_cnt = td.mock_serv.get_op_cnt();
+				op_cnt = td.mock_serv.get_op_cnt();
 
 				td.check_local_folder(true);
 
@@ -358,13 +358,13 @@ namespace outlook_dav
 				// folder has changed in the remote server, because the
 				// addressing is the same client-side, that doesn't
 				// require a new GET
-				if (td.mock_serv.get_op_cnt() != dbe_cnt)
+				if (td.mock_serv.get_op_cnt() != op_cnt)
 					throw new test_exception(tstr +
 					": run_all_server_tests failed #op_cnt5");
 
 				// test entry deletion
 
-				td.mock_serv.delete_entry(f_p);
+				td.mock_serv.delete_entry(entry_url);
 
 				td.check_local_folder(true);
 				if (folder.Items.Count != 0)						throw new
@@ -372,7 +372,7 @@ namespace outlook_dav
 							": test_folder_operations failed 16");
 				// The first sync after deletion removes the local item; this snapshot checks that
 				// a further sync costs no operations.
-				dbe_cnt = td.mock_serv.get_op_cnt();
+				op_cnt = td.mock_serv.get_op_cnt();
 
 				td.check_local_folder(true);
 				if (folder.Items.Count != 0)						throw
@@ -382,7 +382,7 @@ namespace outlook_dav
 					new test_exception(tstr +
 						": test_folder_operations failed #item_cnt6.1");
 
-				if (td.mock_serv.get_op_cnt() != dbe_cnt)
+				if (td.mock_serv.get_op_cnt() != op_cnt)
 					throw new test_exception(tstr +
 						": run_all_server_tests failed #op_cnt6");
 

@@ -573,7 +573,7 @@ namespace outlook_dav
             // OUTLOOK: backup would not import XYZ;CELL => add TYPE=
             Match m = Regex.Match(s, @"(\r\n|\n|\r)EMAIL;");
             int pos;
-            List<string> prefTags;
+            List<string> n_props;
 
             if (m.Success)
             {
@@ -607,10 +607,10 @@ namespace outlook_dav
             }
 
             // OUTLOOK: outlook did not set LANGUAGE in N, so set it to the smartphone language
-            prefTags = Globals.ThisAddIn.eval_remove_elements("N", ref s);
-            if (prefTags.Count >= 1)
+            n_props = Globals.ThisAddIn.eval_remove_elements("N", ref s);
+            if (n_props.Count >= 1)
             {
-                var split = new Regex(";|:").Split(prefTags.First()); // does use first occurance -> is incorrect
+                var split = new Regex(";|:").Split(n_props.First()); // does use first occurance -> is incorrect
                 List<string> preftags = new List<string>();
                 List<string> contags = new List<string>();
                 foreach (var s1 in split)

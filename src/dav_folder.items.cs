@@ -258,7 +258,7 @@ namespace outlook_dav
                 timer = null;
             }
 
-            private void ai(Object unused)
+            private void sync_with_server_callback(Object unused)
             {
                 sync_with_server();
             }

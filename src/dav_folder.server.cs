@@ -753,7 +753,7 @@ namespace outlook_dav
                     XNamespace ns_d = "DAV:";
                     XNamespace ns_caldav = "urn:ietf:params:xml:ns:caldav";
                     XNamespace ns_carddav = "urn:ietf:params:xml:ns:carddav";
-                    XName ns_oadn = is_card ? ns_carddav + "address-data" : ns_caldav + "calendar-data";
+                    XName data_name = is_card ? ns_carddav + "address-data" : ns_caldav + "calendar-data";
 
                     var xz = x.Elements(ns_d + "response");
                     foreach ( XElement xr in xz )
@@ -781,7 +781,7 @@ namespace outlook_dav
                             continue;
                         }
 
-                        XElement xd = find_propstat(xr, ns_d + "prop", ns_oadn);
+                        XElement xd = find_propstat(xr, ns_d + "prop", data_name);
                         if (xd == null || string.IsNullOrEmpty(xd.Value))
                         {
                             logger.Warn("   no data");
@@ -835,9 +835,9 @@ namespace outlook_dav
                         response_headers.TryGetValue("Status", out status);
                         if (!string.IsNullOrEmpty(status) && Convert.ToInt32(status) < 300)
                         {
-                            string s1 = null;
-                            response_headers.TryGetValue("ETag", out s1);
-                            if (!string.IsNullOrEmpty(s1))
+                            string etag = null;
+                            response_headers.TryGetValue("ETag", out etag);
+                            if (!string.IsNullOrEmpty(etag))
                             {
                                 string s = null;
 
@@ -855,7 +855,7 @@ namespace outlook_dav
                                     if (!process_downloaded_item(ref s))
                                         continue;
                                     folder_item_info dfi = new folder_item_info();
-                                    dfi.etag = s1;
+                                    dfi.etag = etag;
                                     dfi.item_data = s.Trim();
                                     dfi.todo = -1;
                                     dfi.entry_id = kvp.Value != null ? kvp.Value.entry_id : null;
@@ -880,17 +880,17 @@ namespace outlook_dav
             /// </summary>
             public folder_item_info download_entry(string href, string entry_id)
             {
-                Dictionary<href_key, folder_item_info> e = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());
+                Dictionary<href_key, folder_item_info> entries = new Dictionary<href_key, folder_item_info>(new href_key.EqualityComparer());
 
                 href_key hk = new href_key(href);
 
                 // A null value marks an href to fetch with no local info. Both download paths
                 // accept a null entry.
-                e[hk] = null;
+                entries[hk] = null;
 
-                download_entries(ref e);
+                download_entries(ref entries);
                 folder_item_info v = null;
-                if ( !e.TryGetValue(hk, out v) || v == null )
+                if ( !entries.TryGetValue(hk, out v) || v == null )
                     return null;
                 
                 v.entry_id = entry_id;
