@@ -146,11 +146,6 @@ namespace outlook_dav
 					test_exception(tstr + ": run_all_server_tests failed " +
 					"#itm_cnt1.1");
 
-				href_key hrk = new href_key(href); // use for testing
-
-				dynamic st2 = folder.Items.GetFirst().
-					LastModificationTime.Ticks;
-
 				// this does the actual update - code above is really to
 				// test other server-side changes
 				get_first(folder).Subject =

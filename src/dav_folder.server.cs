@@ -249,10 +249,9 @@ namespace outlook_dav
                 var xz = x.Elements(ns_d + "response");
                 foreach ( XElement xr in xz )
                 {
-                    XElement xpp = find_propstat(xr, ns_d + "prop", ns_d + "resourcetype");
-                    if (xpp == null)
+                    XElement xdp = find_propstat(xr, ns_d + "prop", ns_d + "resourcetype");
+                    if (xdp == null)
                         continue;
-                    XElement xdp = xpp;
                     XElement xdp_c = xdp.Element(ns_d + "collection");
                     if ( xdp_c == null )
                         continue;
@@ -733,7 +732,7 @@ namespace outlook_dav
                         string href = kvp.Key.href;
                         // Hrefs are escaped for '&', '"' and '<' so they can be placed inside the
                         // XML request body.
-                        body = body + "<D:href>" + href.Replace("&", "&amp;").Replace("\"", "&quot;").Replace("<", "&lt;") + "</D:href>";
+                        body = body + "<D:href>" + xml_text(href) + "</D:href>";
                     }
                     body += tail;
                 
@@ -906,8 +905,7 @@ namespace outlook_dav
                 Dictionary<string, string> rh0 = new Dictionary<string, string>();
                 if (etag != null && etag != "") {
                     rh0["If-Match"] = etag;
-                    int status = Convert.ToInt32(http_request(url, "DELETE", null, rh0)["Status"]);
-                    return status;
+                    return Convert.ToInt32(http_request(url, "DELETE", null, rh0)["Status"]);
                 } else {
                     return Convert.ToInt32(http_request(url, "DELETE", null, rh0)["Status"]);
                 }
