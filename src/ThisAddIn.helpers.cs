@@ -563,7 +563,7 @@ namespace outlook_dav
         }
 
         /// <summary>
-        /// The lang parameter is not read in the shown code.
+        /// The lang parameter is not read.
         /// </summary>
         public static void export_check_vcard(ref string s, string lang)
         {
