@@ -147,11 +147,12 @@ namespace outlook_dav
                     string url = (string)x.Element("url") ?? "";
                     user = (string)x.Element("user") ?? "";
                     password = (string)x.Element("password") ?? "";
-                    if (url + "\n" + user + "\n" + password != config_key)
+                    string key = url + "\n" + user + "\n" + password;
+                    if (key != config_key)
                     {
                         url_base = set_url_base(url);
                         set_url = url;
-                        config_key = url + "\n" + user + "\n" + password;
+                        config_key = key;
                         have_set_location = false;
                     }
                     sync_ival = (int?)x.Element("sync_ival") ?? 0;
